@@ -19,6 +19,7 @@ using Platform.Sdk.Models;
 using RainierClientSDK;
 using RainierClientSDK.Inventory;
 using RainierClientSDK.source.Matchmaking;
+using SharedLogicUtils.Config;
 using SharedLogicUtils.DataTypes;
 using SharedLogicUtils.source.Services.Query.Contexts;
 using SharedSDKUtils;

@@ -1,0 +1,9 @@
+/*
+ * Game-wide queries about the device.
+ */
+using UnityEngine;
+
+public static class GameManager
+{
+    public static bool IsLandscapeAspectRatio() => Screen.width > Screen.height;
+}
