@@ -111,7 +111,19 @@ namespace UnityEngine
                 }
                 coroutine.waitingFor = null;
                 var top = coroutine.stack.Peek();
-                if (!top.MoveNext())
+                bool moved;
+                try
+                {
+                    moved = top.MoveNext();
+                }
+                catch (Exception e)
+                {
+                    // As in Unity, a coroutine that throws is logged and stopped.
+                    Console.Error.WriteLine(e);
+                    coroutine.stack.Clear();
+                    return;
+                }
+                if (!moved)
                 {
                     coroutine.stack.Pop();
                     continue;
