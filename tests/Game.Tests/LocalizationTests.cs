@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using LANNOLIX.Localization;
 using SharedSDKUtils;
@@ -50,6 +52,27 @@ public class LocalizationTests
         finally
         {
             Manager.localizationSettings.ChangeLanguage("en-US");
+        }
+    }
+
+    [Fact]
+    public void ForcedLanguageAndMarkedMissingStringsFollowTheSettingsFile()
+    {
+        var path = Path.Combine(AppContext.BaseDirectory, "Resources", "LocalizationSettings.json");
+        var shipped = File.ReadAllText(path);
+        File.WriteAllText(path, shipped.Replace("\"forceLanguage\": \"en-US\"", "\"forceLanguage\": \"fr-FR\"")
+            .Replace("\"useForceLanguage\": false", "\"useForceLanguage\": true").Replace("\"markMissingStrings\": false", "\"markMissingStrings\": true"));
+        try
+        {
+            var manager = (LocalizationManager)Activator.CreateInstance(typeof(LocalizationManager), true);
+            Assert.Equal("fr-FR", manager.localizationSettings.GetLanguageTag());
+            Assert.Equal("Tactiques : {0}", manager.GetString("ui_deck_export_trainer"));
+            manager.localizationSettings.displayStringIds = true;
+            Assert.Equal("<<MISSING: ui_unknown>>", manager.GetString("ui_unknown"));
+        }
+        finally
+        {
+            File.WriteAllText(path, shipped);
         }
     }
 
