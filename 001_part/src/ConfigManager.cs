@@ -8,6 +8,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ConfigService;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SharedLogicUtils.DataTypes;
 
@@ -28,6 +29,9 @@ namespace SharedLogicUtils.Config
             { ConfigDocumentType.deck_import_data, "deckImportData" },
             { ConfigDocumentType.card_databases_manifest, "cardDatabasesManifest" },
         };
+
+        // Read objects replace what a static member already holds, so no entry outlives its revision.
+        private static readonly JsonSerializer replacingSerializer = JsonSerializer.Create(new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
 
         private static readonly ConcurrentDictionary<string, (string json, string revision)> cache = new ConcurrentDictionary<string, (string json, string revision)>();
 
@@ -56,7 +60,7 @@ namespace SharedLogicUtils.Config
         /// </summary>
         public static T GetDataFromCachedConfig<T>(ConfigDocumentType type, string key, string path)
         {
-            return JObject.Parse(cache[documentNames[type]].json)[key].SelectToken(path).ToObject<T>();
+            return JObject.Parse(cache[documentNames[type]].json)[key].SelectToken(path).ToObject<T>(replacingSerializer);
         }
 
         public static string GetRevisionFromCachedConfig(ConfigDocumentType type)

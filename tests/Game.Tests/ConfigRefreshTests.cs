@@ -1,6 +1,8 @@
 using System.IO;
+using SharedSDKUtils;
 using UnityEngine;
 using Xunit;
+using State = DeckImportData.ImportedDeckInfo.DeckImportState;
 
 public class ConfigRefreshTests
 {
@@ -48,5 +50,26 @@ public class ConfigRefreshTests
         });
         Assert.False(refreshed);
         Assert.Same(before, manager.DeckImportInfo);
+    }
+
+    [Fact]
+    public void RefreshDropsSetCodesTheNewRulesNoLongerHave()
+    {
+        Harness.EnsureScene();
+        var manager = DeckImportDataManager.instance;
+        State Refresh()
+        {
+            EngineLoop.RunFrames((int)(61 / EngineLoop.FrameSeconds));
+            var refreshed = false;
+            manager.StartCoroutine(manager.RequestDeckImportData(() => refreshed = true));
+            EngineLoop.RunUntil(() => refreshed);
+            return manager.DeckImportInfo.TryImportDeck("4 Emberfox SK 1\n", () => new DeckInfo()).deckImportState;
+        }
+        Harness.WithConfig(dir =>
+        {
+            var path = Path.Combine(dir, "deckImportData.json");
+            File.WriteAllText(path, File.ReadAllText(path).Replace("\"SKY\": \"SKY1\",", "\"SK\": \"SKY1\", \"SKY\": \"SKY1\","));
+        }, () => Assert.Equal(State.VALID_IMPORTED, Refresh()));
+        Assert.Equal(State.INVALID_CARDS, Refresh());
     }
 }
