@@ -40,7 +40,7 @@ public class CardFiltersDataManager : MonoSingleton<CardFiltersDataManager>
     public IEnumerator Start()
     {
         yield return RequestCardFiltersData(null);
-        CardFilters.SetDefaultOptionStates(MatchLogic.GameMode.GOMARAE);
+        CardFilters?.SetDefaultOptionStates(MatchLogic.GameMode.GOMARAE);
     }
 
     public IEnumerator RequestCardFiltersData(System.Action onCardFiltersDataRefreshed)

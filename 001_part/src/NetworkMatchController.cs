@@ -13,6 +13,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using MatchLogic;
 using Platform.Sdk.Models;
@@ -432,7 +433,7 @@ public static class NetworkMatchController
             deckID = deckInfo.collectionID,
             sets = deckInfo.GetSetIDs(),
             cardDatabaseConfigs = ManagerSingleton<CardDatabaseManager>.instance.cardDbConfigDocs.ToList(),
-            outfitID = InventoryService.currentOutfit.id,
+            outfitID = InventoryService.currentOutfit?.id ?? "",
 
             //this is the card database deck version
             cardDataVersion = revision,
@@ -525,7 +526,7 @@ public static class NetworkMatchController
             deckID = deckInfo.collectionID,
             sets = deckInfo.GetSetIDs(),
             cardDatabaseConfigs = ManagerSingleton<CardDatabaseManager>.instance.cardDbConfigDocs.ToList(),
-            outfitID = InventoryService.currentOutfit.id,
+            outfitID = InventoryService.currentOutfit?.id ?? "",
 
             //this is the card database deck version
             cardDataVersion = revision,
@@ -627,7 +628,7 @@ public static class NetworkMatchController
 
     /// <summary>
     /// Direct matches end the attempt and close the overlay. Other queues report RequeuedByTimeout,
-    /// send a fresh start event and tell the overlay to requeue, without restarting the stopwatch.
+    /// restart the stopwatch, send a fresh start event and tell the overlay to requeue.
     /// </summary>
     private static void OnReceiveMatchCreatedTimeout(ErrorResponse obj = null)
     {
@@ -652,6 +653,7 @@ public static class NetworkMatchController
                     SendMatchMakeErrorInsight(gameplayType.ToString(), obj.ToString());
                 }
                 SendMatchmakingEndTelemetry(MatchmakingResult.RequeuedByTimeout);
+                InitializeMatchMakingStopWatch();
                 SendMatchmakingStartTelemetry();
                 ManagerSingleton<OverlayManager>.instance.matchmakingOverlay.OnRequeue();
             });
@@ -689,7 +691,7 @@ public static class NetworkMatchController
         eventData["match_id"] = currentMatch?.matchID ?? "none";
         eventData["queue_type"] = gameplayType.ToString();
         eventData["deck_legality"] = gameMode.ToString();
-        eventData["time_elapsed_in_seconds"] = stopwatchTime.TotalSeconds.ToString("0.##");
+        eventData["time_elapsed_in_seconds"] = stopwatchTime.TotalSeconds.ToString("0.##", CultureInfo.InvariantCulture);
         eventData["matchmaking_result"] = matchMakingResult.ToString();
 
         SendTelemetry("matchmaking-end", Verbosity.Standard, eventData);

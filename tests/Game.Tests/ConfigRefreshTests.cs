@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using SharedSDKUtils;
 using UnityEngine;
@@ -33,6 +34,31 @@ public class ConfigRefreshTests
         EngineLoop.RunUntil(() => soon.isDone);
         Assert.Equal(1, refreshed);
         Assert.Same(first, manager.CardFilters);
+    }
+
+    [Fact]
+    public void StartWithoutFilterDataRunsThrough()
+    {
+        Harness.EnsureScene();
+        var shipped = CardFiltersDataManager.instance;
+        var errors = new StringWriter();
+        var console = Console.Error;
+        Console.SetError(errors);
+        try
+        {
+            Harness.WithConfig(dir => File.Delete(Path.Combine(dir, "cardFilters.json")), () =>
+            {
+                var manager = new GameObject("CardFiltersDataManager").AddComponent<CardFiltersDataManager>();
+                EngineLoop.RunUntil(() => errors.ToString().Length > 0, 300);
+                Assert.Null(manager.CardFilters);
+            });
+        }
+        finally
+        {
+            Console.SetError(console);
+            typeof(MonoSingleton<CardFiltersDataManager>).GetProperty("instance").SetValue(null, shipped);
+        }
+        Assert.Empty(errors.ToString());
     }
 
     [Fact]

@@ -67,8 +67,12 @@ public class MatchmakingTests
         Assert.Contains("VersusScreenStartSuccess matchmode=Direct", proposed);
         Assert.True(NetworkMatchController.isPlayer1);
 
+        // A player who wears no outfit can still accept.
+        var outfit = InventoryService.currentOutfit;
+        InventoryService.currentOutfit = null;
         var accepted = Harness.Capture(() => AnywhereCoroutine.Instance.StartCoroutine(
             NetworkMatchController.AcceptDirectMatch(GameMode.GOMARAE, friend, null, null)), s => s.Contains("VersusScreenStartSuccess"));
+        InventoryService.currentOutfit = outfit;
         Assert.Contains("VersusScreenStartSuccess", accepted);
         Assert.False(NetworkMatchController.isPlayer1);
         Assert.Equal(PlayerID.LOCAL, NetworkMatchController.GetPlayerIdFromIsPlayer1(false));
