@@ -1,6 +1,6 @@
 /*
- * The build's version settings: the server environment the build talks to, loaded once from the
- * GameVersionInfo settings file in Resources.
+ * The build's version settings: the server environment the build talks to and every environment
+ * it can address, loaded once from the GameVersionInfo settings file in Resources.
  */
 using System;
 using UnityEngine;
@@ -25,5 +25,10 @@ namespace LANNOLIX.Build
         public static GameVersionInfo instance => loaded ? loaded : loaded = Resources.Load<GameVersionInfo>("GameVersionInfo");
 
         public ServerEnv activeServerEnv;
+
+        /// <summary>
+        /// Every environment the build can address, the active one included.
+        /// </summary>
+        public ServerEnv[] serverEnvs;
     }
 }

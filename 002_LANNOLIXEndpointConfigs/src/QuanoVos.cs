@@ -1,8 +1,9 @@
 /*
- * Builds storage-bucket addresses by joining the content path of the build's active server
- * environment with a caller-given suffix, and defines an editor-creatable asset holding
- * environment and endpoint names. The one-argument lookup checks its input and the version
- * settings before reading the current environment name and passing both to the two-argument form.
+ * Builds storage-bucket addresses by joining the content path of the given server environment
+ * (the build's active one by default) with a caller-given suffix, and defines an
+ * editor-creatable asset holding environment and endpoint names. The one-argument lookup checks
+ * its input and the version settings before reading the current environment name and passing
+ * both to the two-argument form.
  */
 namespace LANNOLIX.EndpointConfigs
 {
@@ -49,8 +50,8 @@ namespace LANNOLIX.EndpointConfigs
         //Will return the appropriate S3 PATH MANDATORY for READ/WRITE S3 OP! - NOT TO BE CONFUSED WITH NON WRITABLE WEB ENDPOINTS
         private static string GetS3EndpointBaseUrl(string serverEnv)
         {
-            // Yields null instead of throwing when no active environment is set.
-            return GameVersionInfo.instance.activeServerEnv?.contentPath;
+            // Yields null instead of throwing when the environment is not listed.
+            return Array.Find(GameVersionInfo.instance.serverEnvs, env => env.envName == serverEnv)?.contentPath;
         }
     }
 }
