@@ -95,7 +95,6 @@ public class CardFiltersDataManager : MonoSingleton<CardFiltersDataManager>
         // explicitly afterwards.
         errHandler.AutoRecycle = false;
         await ConfigManager.GetDocumentAsync("cardFilters", "0.0", errHandler.Execute);
-        cardFiltersErr.errors.Any();
         errHandler.Recycle();
         // An empty error list counts as success, and the time-gated request was built around this
         // bool.

@@ -58,7 +58,6 @@ public class DeckImportDataManager : MonoSingleton<DeckImportDataManager>
         // recycled explicitly.
         errHandler.AutoRecycle = false;
         await ConfigManager.GetDocumentAsync("deckImportData", "0.0", errHandler.Execute);
-        deckImportDataErr.errors.Any();
         errHandler.Recycle();
         return deckImportDataErr.errors.Count == 0;
     }

@@ -354,7 +354,6 @@ public static class NetworkMatchController
              message => 
              {
                  UnityMainThreadDispatcher.Instance().Enqueue(ManagerSingleton<OverlayManager>.instance.matchmakingOverlay.OnJoinGame);
-                 UnityMainThreadDispatcher.Instance().Enqueue(() => { });
              }, 
              errorResponse =>
              {
@@ -445,7 +444,6 @@ public static class NetworkMatchController
             message =>
             {
                 UnityMainThreadDispatcher.Instance().Enqueue(ManagerSingleton<OverlayManager>.instance.matchmakingOverlay.OnJoinGame);
-                UnityMainThreadDispatcher.Instance().Enqueue(() => { });
                 UnityMainThreadDispatcher.Instance().Enqueue(() => onSuccess?.Invoke());
             },
             message =>
@@ -538,7 +536,6 @@ public static class NetworkMatchController
             message =>
             {
                 UnityMainThreadDispatcher.Instance().Enqueue(ManagerSingleton<OverlayManager>.instance.matchmakingOverlay.OnJoinGame);
-                UnityMainThreadDispatcher.Instance().Enqueue(() => { });
                 UnityMainThreadDispatcher.Instance().Enqueue(() => onSuccess?.Invoke());
             },
             message =>
@@ -714,8 +711,6 @@ public static class NetworkMatchController
     /// </summary>
     private static void OnMatchCreation(string matchID, MatchCreated matchCreated)
     {
-        UnityMainThreadDispatcher.Instance().Enqueue(() => {  });
- 
         currentMatch = new MatchDetails()
         {
             matchID = matchCreated.matchId,
