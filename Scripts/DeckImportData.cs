@@ -281,8 +281,7 @@ public class DeckImportData
             // the database.
             if (this.setID == null)
             {
-                var rainierSetId = this.dbCard?.CardSetID.ToLower();
-                this.setID = rainierSetId;
+                this.setID = this.dbCard?.CardSetID.ToLower();
             }
         }
     }
@@ -388,7 +387,7 @@ public class DeckImportData
                     {
                         importState = CardImportState.INVALID_CARD_QUANTITY;
                     }
-                    else if (!(card.IsSpecialEnergy()) && card.GetCardCategory() == CardCategory.Energy)
+                    else if (!card.IsSpecialEnergy() && card.GetCardCategory() == CardCategory.Energy)
                     {
                         // Non-special energy found through the non-basic pattern skips the
                         // per-name copy limit.

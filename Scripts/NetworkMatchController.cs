@@ -1016,10 +1016,10 @@ public static class NetworkMatchController
         yield return null;
         ManagerSingleton<AvatarManager>.instance.SetAvatarViewMode(AvatarCameraViewMode.FullBody);
         ManagerSingleton<AvatarManager>.instance.ResumeAvatarCameras(false);
-        UnityMainThreadDispatcher.Instance()?.Enqueue((() =>
+        UnityMainThreadDispatcher.Instance()?.Enqueue(() =>
         {
             SendVersusScreenStartSuccessInsight(gameplayType, currentMatchID);
-        }));
+        });
     }
 
     /// <summary>
@@ -1078,11 +1078,11 @@ public static class NetworkMatchController
         
         MonoSingleton<MatchManager>.instance.StartGame(currentMatch);
                 
-        UnityMainThreadDispatcher.Instance()?.Enqueue((() =>
+        UnityMainThreadDispatcher.Instance()?.Enqueue(() =>
         {
             // The success insight is queued only after StartGame has been called.
             SendMatchStartSuccessInsight(gameplayType, currentMatchID);
-        }));
+        });
     }
 
     /// <summary>
@@ -1115,7 +1115,7 @@ public static class NetworkMatchController
         currentMatch.matchOrientation = isLandscape ? ScreenOrientation.LandscapeLeft : ScreenOrientation.Portrait;
         
         GlobalAudioCollection.instance.SetMusicState(GlobalAudioCollection.MusicState.ToBattleFromFrontEnd);
-        AnywhereCoroutine.Instance.YieldForSeconds(5f).ThenExecute(LANNOLIX.Commands.Command.Obtain(() =>
+        AnywhereCoroutine.Instance.YieldForSeconds(5f).ThenExecute(Command.Obtain(() =>
             GlobalAudioCollection.instance.SetMusicState(GlobalAudioCollection.MusicState.VersusMusic)));
 
         ManagerSingleton<TransitionManager>.instance.PerformTransitionAction(
