@@ -566,11 +566,11 @@ public static class NetworkMatchController
     /// Runs directly on the calling thread with no dispatcher: it reports DirectMatchTimeout,
     /// closes the overlay, and passes the error on with an empty context.
     /// </summary>
-    private static void OnDirectMatchTimeout(ErrorResponse obj)
+    private static void OnDirectMatchTimeout(ErrorResponse errorResponse)
     {
         SendMatchmakingEndTelemetry(MatchmakingResult.DirectMatchTimeout);
         ManagerSingleton<OverlayManager>.instance.CloseOverlay(ManagerSingleton<OverlayManager>.instance.matchmakingOverlay);
-        MatchErrorController.HandleMatchmakeError(new MatchmakeErrorContext(), obj);
+        MatchErrorController.HandleMatchmakeError(new MatchmakeErrorContext(), errorResponse);
     }
 
     /// <summary>
@@ -603,7 +603,7 @@ public static class NetworkMatchController
     /// Sends end telemetry at once, then closes the overlay on the main thread; with a null error
     /// it only closes the overlay.
     /// </summary>
-    private static void OnCancelMatchmakeTimeout(ErrorResponse obj = null)
+    private static void OnCancelMatchmakeTimeout(ErrorResponse errorResponse = null)
     {
         if (gameplayType == GameplayType.Direct)
         {
@@ -616,9 +616,9 @@ public static class NetworkMatchController
         UnityMainThreadDispatcher.Instance()?.Enqueue(() =>
         {
             ManagerSingleton<OverlayManager>.instance.CloseOverlay(ManagerSingleton<OverlayManager>.instance.matchmakingOverlay);
-            if (obj != null) 
+            if (errorResponse != null) 
             {
-                MatchErrorController.HandleMatchmakeError(new MatchmakeErrorContext(), obj);
+                MatchErrorController.HandleMatchmakeError(new MatchmakeErrorContext(), errorResponse);
             }
         });
     }
@@ -627,7 +627,7 @@ public static class NetworkMatchController
     /// Direct matches end the attempt and close the overlay. Other queues report RequeuedByTimeout,
     /// restart the stopwatch, send a fresh start event and tell the overlay to requeue.
     /// </summary>
-    private static void OnReceiveMatchCreatedTimeout(ErrorResponse obj = null)
+    private static void OnReceiveMatchCreatedTimeout(ErrorResponse errorResponse = null)
     {
         if (gameplayType == GameplayType.Direct)
         {
@@ -635,9 +635,9 @@ public static class NetworkMatchController
             {
                 SendMatchmakingEndTelemetry(MatchmakingResult.DirectMatchmakingOverlayCancelledByTimeout);
                 ManagerSingleton<OverlayManager>.instance.CloseOverlay(ManagerSingleton<OverlayManager>.instance.matchmakingOverlay);
-                if (obj != null)
+                if (errorResponse != null)
                 {
-                    MatchErrorController.HandleMatchmakeError(new MatchmakeErrorContext(), obj);
+                    MatchErrorController.HandleMatchmakeError(new MatchmakeErrorContext(), errorResponse);
                 }
             });
         }
@@ -645,9 +645,9 @@ public static class NetworkMatchController
         {
             UnityMainThreadDispatcher.Instance()?.Enqueue(() =>
             {
-                if (obj != null)
+                if (errorResponse != null)
                 {
-                    SendMatchMakeErrorInsight(gameplayType.ToString(), obj.ToString());
+                    SendMatchMakeErrorInsight(gameplayType.ToString(), errorResponse.ToString());
                 }
                 SendMatchmakingEndTelemetry(MatchmakingResult.RequeuedByTimeout);
                 InitializeMatchMakingStopWatch();
@@ -752,11 +752,11 @@ public static class NetworkMatchController
     /// currentMatchID are dropped, and matching ones are queued for the main thread. With no match,
     /// currentMatchID is "", so only an empty ID would pass.
     /// </summary>
-    private static void OnMatchOperationResult(string matchID, MatchOperationResult obj, List<ActionModification> actionModifications)
+    private static void OnMatchOperationResult(string matchID, MatchOperationResult operationResult, List<ActionModification> actionModifications)
     {
         if (currentMatchID.Equals(matchID))
         {
-            UnityMainThreadDispatcher.Instance().Enqueue(() => MatchNetworkParser.QueueNetworkOperation(obj, actionModifications));
+            UnityMainThreadDispatcher.Instance().Enqueue(() => MatchNetworkParser.QueueNetworkOperation(operationResult, actionModifications));
         }
     }
 
